@@ -224,7 +224,7 @@ namespace AnalyticalVolumes
         {
           if (MathUtils.AlmostEqual(remainDist, nextMoveDistance))
           {
-            _moveDirection.SetValue(nDim, _cosXYZ[nDim] < 0 ? Move.M : Move.P);
+            _moveDirection.SetValue(nDim, _cosXYZ[nDim] < 0 ? Move.B : Move.F);
             _remainDistances[nDim] = _spacings[nDim];
           }
           else

@@ -139,7 +139,7 @@ namespace AnalyticalVolumes.Algorithms
                 }
 
                 //set the space id of the voxel
-                bool spaceIdSet = vbs.SetSpaceId(currentVoxelId, newSpace.Id, bAllowOverwrite:false);
+                bool spaceIdSet = vbs.SetSpaceId(currentVoxelId, newSpace.Id, bReplace:false);
                 if (!spaceIdSet)
                 {
                     DebugMessage.Warn("Voxel added to more than one space?", "Dana Reed", "4/25/2014");

@@ -1,6 +1,5 @@
 using AnalyticalVolumes.Geometry;
 using AnalyticalVolumes.Interfaces;
-using AnalyticalVolumes.Model;
 using System;
 using System.Collections.Generic;
 using System.Linq;
