@@ -776,7 +776,7 @@ namespace AnalyticalVolumes.Algorithms
                 HashSet<int> slidingPoints;
                 Dictionary<int, XYZ> loopTurningPoints = ComputeTurningPointsForLoop(voxelLoop, vbs, out slidingPoints);
                 RemoveTurningPointsAtMinimumLengthSegments(voxelLoop, slidingPoints, loopTurningPoints, MinimumZoneLength);
-                return loopTurningPoints;
+                return loopTurningPoints.Concat(ComputeDivisionPointsForLoop(voxelLoop, vbs, loopTurningPoints));
             });
 
             var allTurningPoints = new Dictionary<int, XYZ>();
