@@ -79,7 +79,7 @@ namespace AnalyticalVolumes
         {
             if (!m_init)
                 throw new InvalidOperationException("Enumerator not initialized.");
-            return m_Iter.Current;
+            return IntKeySplitter.CombineKey(m_TopLevelIter.Current.Key, m_Iter.Current);
         }
 
         public void Dispose()
