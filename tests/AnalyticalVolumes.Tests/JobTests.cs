@@ -134,6 +134,34 @@ namespace AnalyticalVolumes.Tests
         }
 
         [Fact]
+        public void BackupLoadsIntoTheSameSpaces()
+        {
+            var importer = new Importer(0.5, 0, 0, 0, 20, 12, 3, 2, true, -1, 4);
+            importer.StartAPC();
+            Building.AddTwoRooms(importer, orientations: true);
+            importer.StartHorizontalBoundingCurve(9);
+            Building.AddRectangle(importer, 14, 0, 0, 14, 12, 0);
+            importer.EndHorizontalBoundingCurve();
+            string path = Path.GetTempFileName();
+            try
+            {
+                Assert.True(Utils.ToXmlFile(importer.Model, path));
+                importer.EndAPC();
+                var loader = new Importer(importer.Model, path);
+                loader.Load();
+
+                Model loaded = loader.Model;
+                Assert.NotSame(importer.Model, loaded);
+                Assert.Equal(importer.Model.Spaces.Select(space => space.NumVoxels).OrderBy(n => n), loaded.Spaces.Select(space => space.NumVoxels).OrderBy(n => n));
+                Assert.NotEqual(loaded.GetThermalZonesFor3DPoint(new XYZ(11, 6, 1.5)), loaded.GetThermalZonesFor3DPoint(new XYZ(17, 6, 1.5)));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
         public void DiagnosticsReachTraceAndTheWarningHandler()
         {
             var log = new StringWriter();

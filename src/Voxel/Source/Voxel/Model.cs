@@ -1,12 +1,17 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Xml;
+using System.Xml.Linq;
+using System.Xml.Schema;
+using System.Xml.Serialization;
 using AnalyticalVolumes.Algorithms;
 using AnalyticalVolumes.Geometry;
 using AnalyticalVolumes.Interfaces;
 
 namespace AnalyticalVolumes
 {
-    public class Model : IModel, IModelPointImporter
+    public class Model : IModel, IModelPointImporter, IXmlSerializable
     {
         private List<KeyValuePair<Curve, int>> _curvesAndAnnotations = new List<KeyValuePair<Curve, int>>();
         private int _separationCurveAnnotation = UnsetAnnotation;
@@ -40,6 +45,10 @@ namespace AnalyticalVolumes
         private double _coreOffset = 0;
 
         private bool _bDividePerimeter = false;
+
+        private XYZ _bboxMinCorner;
+
+        private XYZ _bboxMaxCorner;
 
         /** Whether do thermal zone devison based on core offset or dividePerimeter option **/
         private bool IsThermalZoningEnabled
@@ -84,6 +93,23 @@ namespace AnalyticalVolumes
                 DebugMessage.Warn("coreOffset is less than 0.0.", "Alex Doe", "03/16/2015");
                 throw new ArgumentException("coreOffset value is invalid");
             }
+            Initialize(voxelSize, bboxMinCorner, bboxMaxCorner, coreOffset, dividePerimeter, solarRadiationDepthLimit, solarRadiationBreadthLimit);
+        }
+
+        /// <summary>
+        /// For XmlSerializer, which sets the model up through ReadXml.
+        /// </summary>
+        private Model()
+        {
+        }
+
+        /// <summary>
+        /// Sets the model up from the user's settings: VoxelDB connection, statistics, voxelized bounding space and debug modes.
+        /// </summary>
+        private void Initialize(double voxelSize, XYZ bboxMinCorner, XYZ bboxMaxCorner, double coreOffset, bool dividePerimeter, double solarRadiationDepthLimit, double solarRadiationBreadthLimit)
+        {
+            _bboxMinCorner = bboxMinCorner;
+            _bboxMaxCorner = bboxMaxCorner;
             VoxelDB.Instance.Connect();
             Statistics = new MinStatistics();
             SetVoxelizedBoundingSpace(bboxMinCorner, bboxMaxCorner, voxelSize);
@@ -1084,5 +1110,84 @@ namespace AnalyticalVolumes
                 return new SortedSet<int>();
             }
         }
+
+        #region IXmlSerializable impl.
+
+        public XmlSchema GetSchema()
+        {
+            return null;
+        }
+
+        /// <summary>
+        /// Writes what the import gave the model: its settings, its bounding voxels with their annotations
+        /// and orientations, and its horizontal bounding curves.
+        /// </summary>
+        public void WriteXml(XmlWriter writer)
+        {
+            writer.WriteAttributeString("VoxelSize", XmlConvert.ToString(VoxelSize));
+            writer.WriteAttributeString("CoreOffset", XmlConvert.ToString(CoreOffset));
+            writer.WriteAttributeString("DividePerimeter", XmlConvert.ToString(IsDividePerimeter));
+            writer.WriteAttributeString("SolarRadiationDepthLimit", XmlConvert.ToString(SolarRadiationDepthLimit));
+            writer.WriteAttributeString("SolarRadiationBreadthLimit", XmlConvert.ToString(SolarRadiationBreadthLimit));
+            XYZToXml("MinCorner", _bboxMinCorner).WriteTo(writer);
+            XYZToXml("MaxCorner", _bboxMaxCorner).WriteTo(writer);
+            foreach (int voxelId in Vbs.BoundingVoxelIds)
+            {
+                ISet<int> annotations;
+                Vbs.VoxelIsBounding(voxelId, out annotations);
+                new XElement("BoundingVoxel",
+                    new XAttribute("Id", voxelId),
+                    new XAttribute("Annotations", string.Join(" ", annotations.Select(annotation => XmlConvert.ToString(annotation)))),
+                    Vbs.GetOrientationsFromBoundingVoxel(voxelId).Select(kvp => XYZToXml("Orientation", kvp.Value, new XAttribute("Annotation", kvp.Key)))).WriteTo(writer);
+            }
+            foreach (var kvp in _curvesAndAnnotations)
+            {
+                new XElement("HorizontalBoundingCurve",
+                    new XAttribute("Annotation", kvp.Value),
+                    Enumerable.Range(0, kvp.Key.Count).Select(index => XYZToXml("Point", kvp.Key.GetItemAt(index)))).WriteTo(writer);
+            }
+        }
+
+        /// <summary>
+        /// Sets the model up as the public constructor does from the settings that WriteXml wrote, then restores
+        /// its bounding voxels and horizontal bounding curves. The model stays in its importing state.
+        /// </summary>
+        public void ReadXml(XmlReader reader)
+        {
+            XElement model = (XElement)XNode.ReadFrom(reader);
+            Initialize((double)model.Attribute("VoxelSize"), XYZFromXml(model.Element("MinCorner")), XYZFromXml(model.Element("MaxCorner")),
+                (double)model.Attribute("CoreOffset"), (bool)model.Attribute("DividePerimeter"),
+                (double)model.Attribute("SolarRadiationDepthLimit"), (double)model.Attribute("SolarRadiationBreadthLimit"));
+            foreach (XElement voxel in model.Elements("BoundingVoxel"))
+            {
+                int voxelId = (int)voxel.Attribute("Id");
+                foreach (string annotation in ((string)voxel.Attribute("Annotations")).Split(' '))
+                {
+                    _voxelizedBoundingSpace.AddAnnotationToBoundingVoxel(voxelId, XmlConvert.ToInt32(annotation), true, false);
+                }
+                foreach (XElement orientation in voxel.Elements("Orientation"))
+                {
+                    _voxelizedBoundingSpace.AddOrientationToBoundingVoxel(voxelId, (int)orientation.Attribute("Annotation"), XYZFromXml(orientation));
+                }
+            }
+            foreach (XElement curve in model.Elements("HorizontalBoundingCurve"))
+            {
+                Curve points = new Curve();
+                points.Add(curve.Elements("Point").Select(XYZFromXml).ToList());
+                _curvesAndAnnotations.Add(new KeyValuePair<Curve, int>(points, (int)curve.Attribute("Annotation")));
+            }
+        }
+
+        private static XElement XYZToXml(string name, XYZ xyz, params object[] content)
+        {
+            return new XElement(name, new XAttribute("X", xyz.X), new XAttribute("Y", xyz.Y), new XAttribute("Z", xyz.Z), content);
+        }
+
+        private static XYZ XYZFromXml(XElement element)
+        {
+            return new XYZ((double)element.Attribute("X"), (double)element.Attribute("Y"), (double)element.Attribute("Z"));
+        }
+
+        #endregion
     }
 }
