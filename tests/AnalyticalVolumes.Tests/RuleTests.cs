@@ -164,8 +164,13 @@ namespace AnalyticalVolumes.Tests
             var spaces = new Spaces();
             Space original = spaces.NewSpace();
             original.IncrementNumVoxels();
+            original.StoreVoxel(5);
 
             Assert.Equal(1, spaces.Add(original));
+            spaces[1].StoreVoxel(6);
+            original.StoreVoxel(7);
+            Assert.Equal(new[] { 5 }, original.VoxelIds.Except(new[] { 7 }));
+            Assert.Equal(new[] { 5, 6 }, spaces[1].VoxelIds.OrderBy(id => id));
             Assert.Equal(0, original.Id);
             Assert.NotSame(original, spaces[1]);
             Assert.Equal((1, 1), (spaces[1].Id, spaces[1].NumVoxels));

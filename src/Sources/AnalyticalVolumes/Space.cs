@@ -61,6 +61,7 @@ namespace AnalyticalVolumes
             {
                 throw new InvalidCastException();
             }
+            other.m_voxelIds = m_voxelIds == null ? null : new HashSet<int>(m_voxelIds);
             return other;
         }
 
