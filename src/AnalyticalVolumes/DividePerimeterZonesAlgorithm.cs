@@ -119,7 +119,7 @@ namespace AnalyticalVolumes.Algorithms
                                                                                    let dividedSpaces = DividePerimeterSpace(ZonedVbs, perimSpaceVoxelIdSet, spaceTurningPointIds, turningPoints, separationLinesPerTurnIdOfSpaceId)
 
                                                                                    select Tuple.Create(spaceId, dividedSpaces);
-                foreach (Tuple<int, Spaces> spaceIdWithDividedSpaces in parallelDividedPerimeterSpaces)
+                foreach (Tuple<int, Spaces> spaceIdWithDividedSpaces in parallelDividedPerimeterSpaces.ToList())
                 {
                     ApplyDivisionToOriginalSpace(ZonedVbs, thermalZones, spaceIdWithDividedSpaces.Item1, spaceIdWithDividedSpaces.Item2);
                 }
