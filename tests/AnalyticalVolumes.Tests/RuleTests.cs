@@ -169,7 +169,7 @@ namespace AnalyticalVolumes.Tests
             Assert.Equal(1, spaces.Add(original));
             spaces[1].StoreVoxel(6);
             original.StoreVoxel(7);
-            Assert.Equal(new[] { 5 }, original.VoxelIds.Except(new[] { 7 }));
+            Assert.Equal(new[] { 5, 7 }, original.VoxelIds.OrderBy(id => id));
             Assert.Equal(new[] { 5, 6 }, spaces[1].VoxelIds.OrderBy(id => id));
             Assert.Equal(0, original.Id);
             Assert.NotSame(original, spaces[1]);
