@@ -759,7 +759,7 @@ namespace AnalyticalVolumes
                 AddPoint(annotation, orgVoxCenter);
 
                 // One more voxel layer downward
-                if(orgVoxCenter.Z - 2 * VoxelSize - 1e-09 > Vbs.MinXYZ.Z)
+                if(orgVoxCenter.Z - 2 * VoxelSize - MathUtils.DOUBLE_EPS > Vbs.MinXYZ.Z)
                 {
                     XYZ below = new XYZ(orgVoxCenter.X, orgVoxCenter.Y, orgVoxCenter.Z - VoxelSize);
                     skPoints.Push(new KeyValuePair<int, XYZ>(idx, below));
@@ -798,7 +798,7 @@ namespace AnalyticalVolumes
                 }
 
                 // One more voxel upward
-                if (orgVoxCenter.Z + 2 * VoxelSize + 1e-09 < Vbs.MaxXYZ.Z)
+                if (orgVoxCenter.Z + 2 * VoxelSize + MathUtils.DOUBLE_EPS < Vbs.MaxXYZ.Z)
                 {
                     XYZ above = new XYZ(orgVoxCenter.X, orgVoxCenter.Y, orgVoxCenter.Z + VoxelSize);
                     skPoints.Push(new KeyValuePair<int, XYZ>(idx, above));

@@ -17,7 +17,7 @@ namespace AnalyticalVolumes
             if (vbs == null || startPoint == null || direction == null)
                 throw new ArgumentNullException("VoxelsAlongLineCollection constructor has Invalid input(s).");
 
-            if (vbs.VoxelSize < 0.000000001)
+            if (vbs.VoxelSize < MathUtils.DOUBLE_EPS)
                 throw new ArgumentException("VoxelSize should be greater than zero.");
 
             _vbs = vbs;

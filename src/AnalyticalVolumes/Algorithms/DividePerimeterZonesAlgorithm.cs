@@ -481,7 +481,7 @@ namespace AnalyticalVolumes.Algorithms
 
         private static bool IsPointLeftOfLine(XYZ point, XYZ startingPoint, XYZ direction)
         {
-            return (direction.X * (point.Y - startingPoint.Y) - direction.Y * (point.X - startingPoint.X)) > 1e-9;
+            return (direction.X * (point.Y - startingPoint.Y) - direction.Y * (point.X - startingPoint.X)) > MathUtils.DOUBLE_EPS;
         }
 
         /// <summary>
@@ -705,7 +705,7 @@ namespace AnalyticalVolumes.Algorithms
             int xDir = Math.Sign(direction.X);
             int yDir = Math.Sign(direction.Y);
 
-            bool steep = Math.Abs(direction.Y) > (Math.Abs(direction.X) + 1e-9);
+            bool steep = Math.Abs(direction.Y) > (Math.Abs(direction.X) + MathUtils.DOUBLE_EPS);
             XYZ downstepDirection = null;
             if (!steep)
             {
@@ -830,18 +830,18 @@ namespace AnalyticalVolumes.Algorithms
                     }
 
                     double minMaxDiff = Math.Abs(updatedMinMax.Item1.Angle2D(updatedMinMax.Item2));
-                    if (minMaxDiff + 1e-9 > ORIENTATION_CHANGE_FOR_TURNING_POINT)
+                    if (minMaxDiff + MathUtils.DOUBLE_EPS > ORIENTATION_CHANGE_FOR_TURNING_POINT)
                     {
                         if (firstTurnPointFound)
                         {
                             var prevMinMaxForSliding = minMaxOrientation;
                             minMaxOrientation = GetUpdatedMinMaxForOrientations(minMaxOrientation, currOrientations.Values);
                             XYZ resultOrientation = minMaxOrientation.Item1.Clone.Add(minMaxOrientation.Item2).Divide(-2.0); // -2.0 is a combination of -1 for middle point and -1 for direction (inward pointing)
-                            if (resultOrientation.Length > 1e-9)
+                            if (resultOrientation.Length > MathUtils.DOUBLE_EPS)
                             {
                                 turningPoints[indexOfTurnPointStart] = resultOrientation.Divide(resultOrientation.Length);
                                 var prevMinMaxDiff = Math.Abs(prevMinMaxForSliding.Item1.Angle2D(prevMinMaxForSliding.Item2));
-                                if (prevMinMaxDiff + 1e-9 < ORIENTATION_CHANGE_FOR_TURNING_POINT)
+                                if (prevMinMaxDiff + MathUtils.DOUBLE_EPS < ORIENTATION_CHANGE_FOR_TURNING_POINT)
                                 {
                                     slidingPoints.Add(indexOfTurnPointStart);
                                 }
@@ -899,15 +899,15 @@ namespace AnalyticalVolumes.Algorithms
                 {
                     double rightDiff = Math.Abs(minMaxOrientation.Item2.Angle2D(xyz));
                     double leftDiff = Math.Abs(minMaxOrientation.Item1.Angle2D(xyz));
-                    if (rightDiff > leftDiff + 1e-9)
+                    if (rightDiff > leftDiff + MathUtils.DOUBLE_EPS)
                     {
-                        if (rightDiff > prev + 1e-9)
+                        if (rightDiff > prev + MathUtils.DOUBLE_EPS)
                         {
                             minMaxOrientation = Tuple.Create(xyz, minMaxOrientation.Item2);
                             prev = rightDiff;
                         }
                     }
-                    else if (leftDiff > prev + 1e-9)
+                    else if (leftDiff > prev + MathUtils.DOUBLE_EPS)
                     {
                         minMaxOrientation = Tuple.Create(minMaxOrientation.Item1, xyz);
                         prev = leftDiff;
@@ -1038,7 +1038,7 @@ namespace AnalyticalVolumes.Algorithms
                 var adjustedZOrient = new XYZ(orientation.X, orientation.Y, 0);
                 var length = adjustedZOrient.Length;
 
-                if (length > 1e-9)
+                if (length > MathUtils.DOUBLE_EPS)
                 {
                     adjustedZOrient.Divide(length);
 
@@ -1046,7 +1046,7 @@ namespace AnalyticalVolumes.Algorithms
                     {
                         var orientationDiff = Math.Abs(adjustedZOrient.Angle2D(xyzDir));
 
-                        if (orientationDiff < (Math.PI / 4) + 1e-9)
+                        if (orientationDiff < (Math.PI / 4) + MathUtils.DOUBLE_EPS)
                         {
                             removeOrientation = false;
                             break;
@@ -1190,7 +1190,7 @@ namespace AnalyticalVolumes.Algorithms
                     var orientations = vbs.GetOrientationsFromBoundingVoxel(divisionId);
 
                     XYZ meanVec;
-                    if (ComputeMeanOrientation(orientations.Values, out meanVec) && meanVec.Length > 1e-9)
+                    if (ComputeMeanOrientation(orientations.Values, out meanVec) && meanVec.Length > MathUtils.DOUBLE_EPS)
                     {
                         divisions.Add(divisionId, meanVec.Divide(-1.0 * meanVec.Length));
                     }

@@ -103,7 +103,7 @@ namespace AnalyticalVolumes.Algorithms
             //This is the voxel id of the first voxel which is guaranteed to be end up
             //in the exterior space (outside the model).
             int firstExteriorVoxelId = vbs.VoxelCoordinatesToId(0, 0, 0);
-            int exteriorSpaceId = -1;
+            int exteriorSpaceId = Spaces.InvalidSpaceId;
 
             foreach (var objSubsetInfo in faceConnectedDisjointSets.GetFaceConnectedComponentsEnumerator())
             {
@@ -148,7 +148,7 @@ namespace AnalyticalVolumes.Algorithms
                     newSpace.StoreVoxel(currentVoxelId);
             }
 
-            if(exteriorSpaceId == -1)
+            if(exteriorSpaceId == Spaces.InvalidSpaceId)
             {
                 //This means we...didn't find the exterior space...  Uh-oh.
                 DebugMessage.Warn("Failed to find exterior space.", "Dana Reed", "4/25/2014");
