@@ -162,9 +162,9 @@ namespace AnalyticalVolumes
             {
                 Int32 curRoot = findKing(internalValue);
 
-                Boolean bGroup0 = curRoot == internalValue;
-                Boolean bGroup1 = !m_bWasMergeTarget[curRoot];
-                Boolean bDoNotUse = bGroup0 && bGroup1;
+                Boolean bIsOwnRoot = curRoot == internalValue;
+                Boolean bNeverMergeTarget = !m_bWasMergeTarget[curRoot];
+                Boolean bDoNotUse = bIsOwnRoot && bNeverMergeTarget;
 
                 if(!bDoNotUse)
                 {

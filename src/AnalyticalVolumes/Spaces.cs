@@ -85,16 +85,16 @@ namespace AnalyticalVolumes
             }
 
             // Deep copy the input
-            Space space1 = space.Clone();
+            Space spaceCopy = space.Clone();
 
             // Get index of next empty space Id
             int nextId = spaceList.Count;
 
             // Set the deep-copied space Id
-            space1.Id = nextId;
+            spaceCopy.Id = nextId;
 
             // Add deep-copied space to stores
-            spaceList.Add(space1);
+            spaceList.Add(spaceCopy);
 
             // Done
             return nextId;

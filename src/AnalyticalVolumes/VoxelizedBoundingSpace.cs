@@ -467,11 +467,11 @@ namespace AnalyticalVolumes
         {
             VoxelBoundingBox voxelBBox = new VoxelBoundingBox();
             bool newVoxelExceedsBounds = false;
-            Int3 crdAwBP = new Int3();
+            Int3 voxelCoords = new Int3();
             foreach (int voxelId in voxelIds)
             {
-                this.VoxelIdToVoxelCoordinates(voxelId, ref crdAwBP);
-                bool status = voxelBBox.AddVoxel(crdAwBP, ref newVoxelExceedsBounds);
+                this.VoxelIdToVoxelCoordinates(voxelId, ref voxelCoords);
+                bool status = voxelBBox.AddVoxel(voxelCoords, ref newVoxelExceedsBounds);
                 if (!status)
                 {
                     DebugMessage.Warn("Can't compute space bounding box.", "Dana Brooks", "03/31/2015");
@@ -581,17 +581,17 @@ namespace AnalyticalVolumes
                         int voxelId = VoxelCoordinatesToId(coords.X, coords.Y, coords.Z);
                         if (voxelPred(this, voxelId))
                         {
-                            int voxelIdAwBP = voxelId;
+                            int bboxVoxelId = voxelId;
                             if (voxelBBox != null)
                             {
-                                voxelIdAwBP = fcc.m_voxelIdConverterForBBox.ConvertVoxelIdToBBoxVoxelId(voxelId);
-                                if (!IsVoxelIdValid(voxelIdAwBP))
+                                bboxVoxelId = fcc.m_voxelIdConverterForBBox.ConvertVoxelIdToBBoxVoxelId(voxelId);
+                                if (!IsVoxelIdValid(bboxVoxelId))
                                 {
                                     return fcc;
                                 }
                             }
 
-                            fcc.m_disjointSetsTracker.makeUnion(voxelIdAwBP, voxelIdAwBP);
+                            fcc.m_disjointSetsTracker.makeUnion(bboxVoxelId, bboxVoxelId);
 
                             // check the face neighbors in the increasing X, Y and Z directions
                             for (int d = 0; d < 3; d++)
@@ -603,16 +603,16 @@ namespace AnalyticalVolumes
                                     int voxelId1 = VoxelCoordinatesToId(xyz1.X, xyz1.Y, xyz1.Z);
                                     if (voxelPred(this, voxelId1))
                                     {
-                                        int voxelId1AwBP = voxelId1;
+                                        int bboxVoxelId1 = voxelId1;
                                         if (voxelBBox != null)
                                         {
-                                            voxelId1AwBP = fcc.m_voxelIdConverterForBBox.ConvertVoxelIdToBBoxVoxelId(voxelId1);
-                                            if (!IsVoxelIdValid(voxelId1AwBP))
+                                            bboxVoxelId1 = fcc.m_voxelIdConverterForBBox.ConvertVoxelIdToBBoxVoxelId(voxelId1);
+                                            if (!IsVoxelIdValid(bboxVoxelId1))
                                             {
                                                 return fcc;
                                             }
                                         }
-                                        fcc.m_disjointSetsTracker.makeUnion(voxelIdAwBP, voxelId1AwBP);
+                                        fcc.m_disjointSetsTracker.makeUnion(bboxVoxelId, bboxVoxelId1);
                                     }
                                 }
                             }
@@ -655,21 +655,21 @@ namespace AnalyticalVolumes
             }
 
             int nSets = allSets.Count();
-            HashSet<int>[] allSetsAwBP = new HashSet<int>[nSets];
+            HashSet<int>[] allVoxelIdSets = new HashSet<int>[nSets];
             for (int setIndex=0; setIndex < nSets; setIndex++)
             {
-                allSetsAwBP[setIndex] = new HashSet<int>();
-                foreach (int voxelIdAwBP in allSets[setIndex])
+                allVoxelIdSets[setIndex] = new HashSet<int>();
+                foreach (int bboxVoxelId in allSets[setIndex])
                 {
-                    int voxelId = fcc.m_voxelIdConverterForBBox.ConvertBBoxVoxelIdToVoxelId(voxelIdAwBP);
+                    int voxelId = fcc.m_voxelIdConverterForBBox.ConvertBBoxVoxelIdToVoxelId(bboxVoxelId);
                     if (!IsVoxelIdValid(voxelId))
                     {
                         return new HashSet<int>[0];
                     }
-                    allSetsAwBP[setIndex].Add(voxelId);
+                    allVoxelIdSets[setIndex].Add(voxelId);
                 }
             }
-            return allSetsAwBP;
+            return allVoxelIdSets;
         }
 
         public Spaces ConvertFaceConnectedComponentsToSpaces(FaceConnectedComponents fcc, int environmentSpaceId)

@@ -127,9 +127,9 @@ namespace AnalyticalVolumes.Algorithms
 
             if (DumpStatistics)
             {
-                TimeSpan elapsedSeconds = Statistics.EndTimer(timerId);
+                TimeSpan elapsedTime = Statistics.EndTimer(timerId);
                 Statistics.LogAccumulators();
-                Statistics.Log(string.Format("Time For DividePerimeterZones: {0}", elapsedSeconds));
+                Statistics.Log(string.Format("Time For DividePerimeterZones: {0}", elapsedTime));
             }
         }
 
@@ -256,27 +256,27 @@ namespace AnalyticalVolumes.Algorithms
                 {    // Two adjacent voxels will remain in the same set only if they are not on opposite sides of a line.
                     XYZ directionVec = null;
 
-                    int divLineIndex2;
-                    if (divLineVoxelsToTurningPoints.TryGetValue(voxelId, out divLineIndex2))
+                    int voxelTurningPointId;
+                    if (divLineVoxelsToTurningPoints.TryGetValue(voxelId, out voxelTurningPointId))
                     {
-                        directionVec = turningPoints[divLineIndex2];
+                        directionVec = turningPoints[voxelTurningPointId];
                     }
-                    int divLineIndex3;
-                    if (divLineVoxelsToTurningPoints.TryGetValue(adjacentVoxelId, out divLineIndex3))
+                    int adjacentTurningPointId;
+                    if (divLineVoxelsToTurningPoints.TryGetValue(adjacentVoxelId, out adjacentTurningPointId))
                     {
-                        directionVec = turningPoints[divLineIndex3];
+                        directionVec = turningPoints[adjacentTurningPointId];
                     }
                     // No lines are involved.
-                    if (divLineIndex2 == 0 && divLineIndex3 == 0)
+                    if (voxelTurningPointId == 0 && adjacentTurningPointId == 0)
                     {
                         return true;
                     }
                     // Voxels on two different lines are separated.
-                    if (divLineIndex2 != 0 && divLineIndex3 != 0 && divLineIndex2 != divLineIndex3)
+                    if (voxelTurningPointId != 0 && adjacentTurningPointId != 0 && voxelTurningPointId != adjacentTurningPointId)
                     {
                         return false;
                     }
-                    var center = vbs.Center(divLineIndex3 != 0 ? divLineIndex3 : divLineIndex2);
+                    var center = vbs.Center(adjacentTurningPointId != 0 ? adjacentTurningPointId : voxelTurningPointId);
                     return IsPointLeftOfLine(vbs.Center(voxelId), center, directionVec) == IsPointLeftOfLine(vbs.Center(adjacentVoxelId), center, directionVec);
                 });
 
@@ -639,7 +639,7 @@ namespace AnalyticalVolumes.Algorithms
                     return Tuple.Create(startingVoxelId, ConstructDivisionLineForTurningPoint(vbs, startingVoxelId, currentDirection));
                 });
             var filteredPoints = turningPointIdsToDivLines.Where(t => t.Item2 != null);
-            var filteredOutPoints = filteredPoints.ToDictionary(t => t.Item1, t => t.Item2);
+            var filteredDivLines = filteredPoints.ToDictionary(t => t.Item1, t => t.Item2);
             var filteredOutItemIds = turningPointIdsToDivLines.Where(t => t.Item2 == null).Select(t => t.Item1).ToList();
 
             // Turning points for which no division line could be constructed are dropped from the space's set.
@@ -647,7 +647,7 @@ namespace AnalyticalVolumes.Algorithms
             {
                 spaceTurningPointIdSet.Remove(voxelId);
             }
-            return filteredOutPoints;
+            return filteredDivLines;
         }
 
         /// <summary>
@@ -660,7 +660,7 @@ namespace AnalyticalVolumes.Algorithms
         private List<int> ConstructDivisionLineForTurningPoint(VoxelizedBoundingSpace vbs, int voxelId, XYZ direction)
         {
             var voxelIdList = new List<int>();
-            int line3SpaceId = Spaces.InvalidSpaceId;
+            int lineSpaceId = Spaces.InvalidSpaceId;
             foreach (int lineVoxelId in GetBresenhamLine(vbs, voxelId, direction))
             {
                 if (vbs.VoxelIsBounding(lineVoxelId))
@@ -670,7 +670,7 @@ namespace AnalyticalVolumes.Algorithms
                 int spaceId = vbs.GetSpaceId(lineVoxelId);
                 if (spaceId == EnvironmentSpaceId)
                 {
-                    if (line3SpaceId != Spaces.InvalidSpaceId)
+                    if (lineSpaceId != Spaces.InvalidSpaceId)
                     {
                         return null;
                     }
@@ -678,11 +678,11 @@ namespace AnalyticalVolumes.Algorithms
                     continue;
                 }
 
-                if (line3SpaceId == Spaces.InvalidSpaceId)
+                if (lineSpaceId == Spaces.InvalidSpaceId)
                 {
-                    line3SpaceId = spaceId;
+                    lineSpaceId = spaceId;
                 }
-                else if (spaceId != line3SpaceId)
+                else if (spaceId != lineSpaceId)
                 {
                     return voxelIdList;
                 }
@@ -805,14 +805,14 @@ namespace AnalyticalVolumes.Algorithms
             Dictionary<int, XYZ> turningPoints = new Dictionary<int, XYZ>();
             slidingPoints = new HashSet<int>();
 
-            var first = vbs.GetOrientationsFromBoundingVoxel(voxelLoop.Last());
+            var prevOrientations = vbs.GetOrientationsFromBoundingVoxel(voxelLoop.Last());
 
             Tuple<XYZ, XYZ> minMaxOrientation = null;
-            var currOrientations = first;
+            var currOrientations = prevOrientations;
             var renewedMinMax = GetUpdatedMinMaxForOrientations(null, currOrientations.Values);
 
             bool firstTurnPointFound = false;
-            int indexOfTurnPointStart = -1;
+            int turnPointStartId = -1;
             foreach (int voxelId in voxelLoop.Concat(new[] { voxelLoop.First() })) // Compare the last voxel orientations with those of the first voxel.
             {
                 currOrientations = vbs.GetOrientationsFromBoundingVoxel(voxelId);
@@ -839,11 +839,11 @@ namespace AnalyticalVolumes.Algorithms
                             XYZ resultOrientation = minMaxOrientation.Item1.Clone.Add(minMaxOrientation.Item2).Divide(-2.0); // -2.0 is a combination of -1 for middle point and -1 for direction (inward pointing)
                             if (resultOrientation.Length > MathUtils.DOUBLE_EPS)
                             {
-                                turningPoints[indexOfTurnPointStart] = resultOrientation.Divide(resultOrientation.Length);
+                                turningPoints[turnPointStartId] = resultOrientation.Divide(resultOrientation.Length);
                                 var prevMinMaxDiff = Math.Abs(prevMinMaxForSliding.Item1.Angle2D(prevMinMaxForSliding.Item2));
                                 if (prevMinMaxDiff + MathUtils.DOUBLE_EPS < ORIENTATION_CHANGE_FOR_TURNING_POINT)
                                 {
-                                    slidingPoints.Add(indexOfTurnPointStart);
+                                    slidingPoints.Add(turnPointStartId);
                                 }
                             }
                             firstTurnPointFound = false;
@@ -854,7 +854,7 @@ namespace AnalyticalVolumes.Algorithms
                         else
                         {
                             firstTurnPointFound = true;
-                            minMaxOrientation = GetUpdatedMinMaxForOrientations(null, first.Values, currOrientations.Values);
+                            minMaxOrientation = GetUpdatedMinMaxForOrientations(null, prevOrientations.Values, currOrientations.Values);
                         }
                     }
                     else
@@ -864,8 +864,8 @@ namespace AnalyticalVolumes.Algorithms
                         minMaxOrientation = null;
                     }
 
-                    indexOfTurnPointStart = voxelId;
-                    first = currOrientations;
+                    turnPointStartId = voxelId;
+                    prevOrientations = currOrientations;
                 }
             }
 
@@ -964,9 +964,9 @@ namespace AnalyticalVolumes.Algorithms
                     loop.Add(currVoxelId);
                     voxelIdsProcessed.Add(currVoxelId);
 
-                    var orientations = vbs.Neighbors(currVoxelId, Directions.HorizontalFacesAndEdges).Where(slice.Contains); // Filters the neighbors to the ones we need.
+                    var sliceNeighbors = vbs.Neighbors(currVoxelId, Directions.HorizontalFacesAndEdges).Where(slice.Contains); // Filters the neighbors to the ones we need.
 
-                    foreach (var neighborId in orientations)
+                    foreach (var neighborId in sliceNeighbors)
                     {
                         if (!voxelIdsProcessed.Contains(neighborId))
                         {
@@ -1026,7 +1026,7 @@ namespace AnalyticalVolumes.Algorithms
         /// <param name="vbs"></param>
         private void RefineVoxelOrientations(int voxelId, VoxelizedBoundingSpace vbs)
         {
-            var externalFaceWrappers = GetExteriorFaceNormalsForBoundingVoxel(voxelId, vbs);
+            var exteriorFaceNormals = GetExteriorFaceNormalsForBoundingVoxel(voxelId, vbs);
             var compareOrientations = vbs.GetOrientationsFromBoundingVoxel(voxelId);
 
             List<int> keys = new List<int>(compareOrientations.Keys);
@@ -1042,7 +1042,7 @@ namespace AnalyticalVolumes.Algorithms
                 {
                     adjustedZOrient.Divide(length);
 
-                    foreach (XYZ xyzDir in externalFaceWrappers)
+                    foreach (XYZ xyzDir in exteriorFaceNormals)
                     {
                         var orientationDiff = Math.Abs(adjustedZOrient.Angle2D(xyzDir));
 
@@ -1091,15 +1091,15 @@ namespace AnalyticalVolumes.Algorithms
                                  let dictionaryLast = orientationLoop[runIndex + 1 + 1]
                                  from middleDictionary in dictionaryMiddle
                                  from dictionaryOrientation in middleDictionary
-                                 let dictionaryOrientationValue = dictionaryOrientation.Key
-                                 where !dictionaryFirst.ContainsKey(dictionaryOrientationValue) && !dictionaryLast.ContainsKey(dictionaryOrientationValue)
-                                 select Tuple.Create(dictionaryOrientationValue, middleDictionary));
+                                 let orientationAnnotation = dictionaryOrientation.Key
+                                 where !dictionaryFirst.ContainsKey(orientationAnnotation) && !dictionaryLast.ContainsKey(orientationAnnotation)
+                                 select Tuple.Create(orientationAnnotation, middleDictionary));
 
-            foreach (var vector in collisionList.ToList())
+            foreach (var collision in collisionList.ToList())
             {
-                if (vector.Item2.Count > 1)
+                if (collision.Item2.Count > 1)
                 {
-                    vector.Item2.Remove(vector.Item1);
+                    collision.Item2.Remove(collision.Item1);
                 }
             }
         }
@@ -1230,9 +1230,9 @@ namespace AnalyticalVolumes.Algorithms
             var nextPointEnumeration = filteredVoxelIds.Skip(1).Concat(filteredVoxelIds.Take(1));
 
             // For each turning point, select its index in the loop and the number of loop voxels up to the next turning point.
-            return nextPointEnumeration.Zip(filteredVoxelIds, (first, second) => Tuple.Create(second.index, ((first.index < second.index) ?
-                                                                                    first.index - second.index + voxelLoop.Count :
-                                                                                    first.index - second.index)));
+            return nextPointEnumeration.Zip(filteredVoxelIds, (next, current) => Tuple.Create(current.index, ((next.index < current.index) ?
+                                                                                    next.index - current.index + voxelLoop.Count :
+                                                                                    next.index - current.index)));
         }
 
         #endregion Methods for computing where to divide the perimeter

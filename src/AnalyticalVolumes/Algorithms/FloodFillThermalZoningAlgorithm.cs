@@ -63,14 +63,14 @@ namespace AnalyticalVolumes.Algorithms
                 return true;
             }
 
-            double coreOffsetInFeet = iModel.CoreOffset;
-            if (coreOffsetInFeet <= 0)
+            double coreOffset = iModel.CoreOffset;
+            if (coreOffset <= 0)
             {
                 DebugMessage.Info("coreOffset is less than or equal to 0.0.", "Lee Harper", "03/13/2015");
                 return true;
             }
 
-            CoreOffsetInNumOfVoxels = (int)Math.Floor(coreOffsetInFeet / voxelSize) + 1;
+            CoreOffsetInNumOfVoxels = (int)Math.Floor(coreOffset / voxelSize) + 1;
             if (CoreOffsetInNumOfVoxels < 1)
             {
                 DebugMessage.Info("CoreOffsetInNumOfVoxels is less than 1, so there would be no zone being generated.", "Lee Harper", "02/25/2015");
