@@ -35,9 +35,8 @@ namespace AnalyticalVolumes
                 {
                     var secondHalfOfKey = insideKvp.Key; // 2nd big #
                     var fullKey = IntKeySplitter.CombineKey(firstHalfOfKey, secondHalfOfKey);    // combine the big #'s
-                    var lhsGet = insideKvp.Value; // underlying <small #, object> -> allow read only access
                     // create the new underlying IEnumerator
-                    yield return new KeyValuePair<int, T>(fullKey, lhsGet);
+                    yield return new KeyValuePair<int, T>(fullKey, insideKvp.Value);
                 }
             }
         }
@@ -134,9 +133,6 @@ namespace AnalyticalVolumes
         private bool GoToFirst()
         {
             // iterate through HashSets
-#pragma warning disable 168
-            IDictionary<int, ISet<int>> hash = m_Set.Contents;
-#pragma warning restore 168
             m_TopLevelIter = m_Set.Contents.GetEnumerator();
             if (m_TopLevelIter == null)
                 return false;

@@ -169,8 +169,7 @@ namespace AnalyticalVolumes
         /// <returns>bool indicating whether the requested debug mode is on (true) or off (false).</returns>
         public bool isDebugModeSet(String strDebugModeName)
         {
-            bool alreadyIn = EnabledDebugModes.Contains(strDebugModeName);
-            return alreadyIn;
+            return EnabledDebugModes.Contains(strDebugModeName);
         }
 
         #region IModel impl.
@@ -568,12 +567,11 @@ namespace AnalyticalVolumes
                 _environmentSpaceId = envSpaceId;
 
                 // Update the voxel ids which are associated with each thermal zone.
-                VoxelizedBoundingSpace voxelBS = this.VoxelizedBoundingSpace as VoxelizedBoundingSpace;
                 foreach (Space tz in this.Spaces)
                 {
                     foreach (int voxID in tz.VoxelIds)
                     {
-                        voxelBS.SetSpaceId(voxID, tz.Id, true);
+                        Vbs.SetSpaceId(voxID, tz.Id, true);
                     }
                 }
 

@@ -8,7 +8,7 @@ namespace AnalyticalVolumes
     {
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
         {
-            return (System.Collections.IEnumerator)spaceList.GetEnumerator();
+            return spaceList.GetEnumerator();
         }
 
         public System.Collections.Generic.IEnumerator<Space> GetEnumerator()

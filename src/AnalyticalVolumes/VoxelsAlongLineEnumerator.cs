@@ -145,8 +145,7 @@ namespace AnalyticalVolumes
         throw new ArgumentException("A zero dirValue is passed to GetNextGridLineValue function.");
       }
 
-      var retValue = dirValue > 0 ? Math.Ceiling((current - originValue) / gridSize) * gridSize : Math.Floor((current - originValue) / gridSize) * gridSize;
-      return retValue;
+      return dirValue > 0 ? Math.Ceiling((current - originValue) / gridSize) * gridSize : Math.Floor((current - originValue) / gridSize) * gridSize;
     }
 
     private double ComputeMaxDistance(XYZ startPoint)

@@ -432,10 +432,9 @@ namespace AnalyticalVolumes.Algorithms
                                                        }).GroupBy(spaceId => spaceId).Where(g => g.Count() > overlapCountCutoff).OrderByDescending(g => g.Count()).Select(g => g.Key).DefaultIfEmpty(-1)).FirstOrDefault();
                 if (destIndex != -1)
                 {
-                    Space toMerge = src;
                     Space destSpace = dividedSpaces[destIndex];
-                    destSpace.SetNumVoxels(destSpace.NumVoxels + toMerge.NumVoxels);
-                    destSpace.VoxelIds.UnionWith(toMerge.VoxelIds);
+                    destSpace.SetNumVoxels(destSpace.NumVoxels + src.NumVoxels);
+                    destSpace.VoxelIds.UnionWith(src.VoxelIds);
                 }
                 else
                 {
@@ -1088,7 +1087,7 @@ namespace AnalyticalVolumes.Algorithms
             var collisionList = (from runIndex in Enumerable.Range(0, voxelLoop.Count)
                                  let dictionaryMiddle = orientationLoop.GetRange(runIndex + 1, 1)
                                  let dictionaryFirst = orientationLoop[runIndex]
-                                 let dictionaryLast = orientationLoop[runIndex + 1 + 1]
+                                 let dictionaryLast = orientationLoop[runIndex + 2]
                                  from middleDictionary in dictionaryMiddle
                                  from dictionaryOrientation in middleDictionary
                                  let orientationAnnotation = dictionaryOrientation.Key
@@ -1178,7 +1177,7 @@ namespace AnalyticalVolumes.Algorithms
                 int divisionCount = Math.Max(1, (segment.Item2 / SolarRadiationVoxelBreadth) - 1);
                 int strideLength = segment.Item2 / (divisionCount + 1);
 
-                for (int i = 0, iEnd = divisionCount; i < iEnd; i++)
+                for (int i = 0; i < divisionCount; i++)
                 {
                     int strideIndex = segment.Item1 + (i + 1) * strideLength;
                     if (strideIndex >= voxelLoop.Count)

@@ -437,14 +437,12 @@ namespace AnalyticalVolumes.Algorithms
             StringBuilder retStrBuilder = new StringBuilder();
             int voxelCountX = vbs.VoxelCountX;
             int voxelCountY = vbs.VoxelCountY;
-            int voxelCountZ = vbs.VoxelCountZ;
 
-            int middleZ = z;
             for (int x = 0; x < voxelCountX; x++)
             {
                 for (int y = 0; y < voxelCountY; y++)
                 {
-                    int voxelId = vbs.VoxelCoordinatesToId(x, y, middleZ);
+                    int voxelId = vbs.VoxelCoordinatesToId(x, y, z);
                     if (vbs.VoxelIsBounding(voxelId))
                     {
                         retStrBuilder.Append("B");
@@ -628,7 +626,7 @@ namespace AnalyticalVolumes.Algorithms
 
         private class FloodFillVoxelInfoDictionary : BigIntDictionary<FloodFillVoxelInfo>
         {
-            public new FloodFillVoxelInfo GetOrCreate(int key)
+            public FloodFillVoxelInfo GetOrCreate(int key)
             {
                 FloodFillVoxelInfo tmpData;
                 int block, index;

@@ -257,8 +257,7 @@ namespace AnalyticalVolumes.ImportExport
 
         public bool isDebugModeSet(String strDebugModeName)
         {
-            Boolean bIsModeSet = EnabledDebugModes.Contains(strDebugModeName);
-            return bIsModeSet;
+            return EnabledDebugModes.Contains(strDebugModeName);
         }
 
 
