@@ -416,7 +416,7 @@ namespace AnalyticalVolumes
 
                 _bInImportingState = false;
 
-                // BLOCK 1: If thermal zoning is needed, we ALWAYS want to store voxel ids of a Space, which
+                // If thermal zoning is needed, we ALWAYS want to store voxel ids of a Space, which
                 // has heavy i/o costs on db.
                 bool bStoreVoxelIds = IsThermalZoningEnabled || m_DBGStoreVoxelIdsInSpaces;
 
@@ -427,7 +427,7 @@ namespace AnalyticalVolumes
                     DebugMessage.Warn("Cannot compute analytic spaces.", "Sam Roe", "4/14/2014");
                 }
 
-                // BLOCK 2: Then call the ComputeThermalZones if thermal zoning is enabled.
+                // Then call the ComputeThermalZones if thermal zoning is enabled.
                 if (IsThermalZoningEnabled)
                 {
                     // The result will be TZSpaces.
