@@ -126,8 +126,8 @@ namespace AnalyticalVolumes
         public void Reset()
         {
             m_init = false;
-            m_TopLevelIter.Reset();
-            m_Iter.Reset();
+            m_TopLevelIter?.Reset();
+            m_Iter?.Reset();
         }
         #endregion
         private bool GoToFirst()

@@ -107,7 +107,7 @@ namespace AnalyticalVolumes
             // if x = y: do nothing // if x's rank > y's rank: m_parents[y] = x
             // else if y's rank > x's rank: m_parents[x] = y
             // else if they're the same: m_parent[x] = y; m_ranks[y]++
-            if (m_ranks[xInternal] > m_ranks[yInternal])
+            if (m_ranks[xRoot] > m_ranks[yRoot])
             {
                 m_parents[yRoot] = xRoot; // assign y's king, or root, to become x
                 m_bWasMergeTarget[xRoot] = true;
@@ -115,10 +115,10 @@ namespace AnalyticalVolumes
             }
             m_parents[xRoot] = yRoot; // assign x's king to become y
             m_bWasMergeTarget[yRoot] = true;    // remember that we were on the established side for much longer and should keep stamping our name on it
-            if (m_ranks[xInternal] == m_ranks[yInternal])
+            if (m_ranks[xRoot] == m_ranks[yRoot])
             {
                 // if y's rank is a higher value, then x wins and y gains in rank
-                ++m_ranks[yInternal];
+                ++m_ranks[yRoot];
                 // else ranks are not equal, and y wins x is already lower: do nothing
             }
         }
@@ -277,6 +277,7 @@ namespace AnalyticalVolumes
                     // only return if we have 'MoveNext' valid report
                     if (0 <= m_curObjIdxInternal && m_curObjIdxInternal < m_disjointSets.m_numValues)
                     {
+                        m_objInSubsetInfo = new ObjectInSubsetInfo();
                         m_objInSubsetInfo.ObjIndex = m_curObjIdxInternal - m_disjointSets.m_offset;
                         m_objInSubsetInfo.SubsetIndex = m_curSubsetIndex;
                         m_objInSubsetInfo.SubsetSortIndex = m_curObjRootIdxInternal;

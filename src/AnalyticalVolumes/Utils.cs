@@ -16,7 +16,7 @@ namespace AnalyticalVolumes
             try
             {
                 XmlSerializer xser = new XmlSerializer(o.GetType());
-                TextWriter tw = new StreamWriter(filePath);
+                using TextWriter tw = new StreamWriter(filePath);
                 xser.Serialize(tw, o);
                 tw.Close();
                 return true;
@@ -36,7 +36,7 @@ namespace AnalyticalVolumes
             try
             {
                 XmlSerializer xser = new XmlSerializer(typeof(T));
-                TextReader tr = new StreamReader(filePath);
+                using TextReader tr = new StreamReader(filePath);
                 o = xser.Deserialize(tr) as T;
                 tr.Close();
                 return true;

@@ -110,7 +110,7 @@ namespace AnalyticalVolumes
             int offsetY = coord.Y + offset.Y;
             int offsetZ = coord.Z + offset.Z;
 
-            if (validate && !AreVoxelCoordinatesValid(offsetX, offsetY, offsetZ))
+            if (validate && !targetCoordinatizer.AreVoxelCoordinatesValid(offsetX, offsetY, offsetZ))
             {
                 return InvalidVoxelId;
             }

@@ -170,6 +170,7 @@ namespace AnalyticalVolumes
                     VoxelDB_ = null;
                     TVoxelDB_ = null;
                     LibVoxelDB_ = null;
+                    IsPresent = false;
                 }
 
                 public void SetVoxelizedBoundingSpace(double xmin, double ymin, double zmin,

@@ -148,12 +148,20 @@ namespace AnalyticalVolumes.Tests
                 Assert.True(Utils.ToXmlFile(importer.Model, path));
                 importer.EndAPC();
                 var loader = new Importer(importer.Model, path);
+                loader.setDebugMode("AV_DumpVoxelModelStatistics", true);
                 loader.Load();
 
                 Model loaded = loader.Model;
                 Assert.NotSame(importer.Model, loaded);
                 Assert.Equal(importer.Model.Spaces.Select(space => space.NumVoxels).OrderBy(n => n), loaded.Spaces.Select(space => space.NumVoxels).OrderBy(n => n));
                 Assert.NotEqual(loaded.GetThermalZonesFor3DPoint(new XYZ(11, 6, 1.5)), loaded.GetThermalZonesFor3DPoint(new XYZ(17, 6, 1.5)));
+
+                // a failed write or read leaves the file free
+                Assert.False(Utils.ToXmlFile(new List<object> { new XYZ(1, 2, 3) }, path));
+                File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+                File.WriteAllText(path, "<Model");
+                Assert.False(Utils.FromXmlFile(out loaded, path));
+                File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
             }
             finally
             {

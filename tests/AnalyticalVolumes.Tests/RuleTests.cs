@@ -36,6 +36,14 @@ namespace AnalyticalVolumes.Tests
             offsetSets.makeUnion(110, 100);
             Assert.Equal(new[] { 100, 109 }, offsetSets.getAllSets().Single().OrderBy(value => value));
             Assert.Equal(new[] { 100, 109 }, offsetSets.Select(info => info.ObjIndex));
+
+            // union by rank: the single element joins the root of the two-element set; collected items stay distinct
+            var ranked = new DisjointSets(3);
+            ranked.makeUnion(0, 1);
+            ranked.makeUnion(0, 2);
+            List<ObjectInSubsetInfo> infos = ranked.ToList();
+            Assert.Equal(new[] { 0, 1, 2 }, infos.Select(info => info.ObjIndex));
+            Assert.All(infos, info => Assert.Equal(1, info.SubsetSortIndex));
         }
 
         [Fact]
@@ -51,6 +59,10 @@ namespace AnalyticalVolumes.Tests
             Assert.False(set.Remove(7));
             Assert.False(set.Contains(7));
             Assert.Equal(new[] { 3, 5 << 20 }, set.OrderBy(key => key));
+
+            IEnumerator<int> enumerator = set.GetEnumerator();
+            enumerator.Reset();
+            Assert.True(enumerator.MoveNext());
         }
 
         [Fact]

@@ -11,6 +11,7 @@ namespace AnalyticalVolumes.Geometry
             if (vector == null)
             {
                 DebugMessage.Warn("Input XYZ is null.", "Alex Doe", "02/10/2012");
+                _vector = new XYZ(1, 0, 0);
                 return;
             }
             var length = vector.Length;

@@ -235,6 +235,8 @@ namespace AnalyticalVolumes.ImportExport
             Utils.FromXmlFile(out importedData, _fileName);
 
             _model = importedData;
+            AttachStatistics();
+            StartAPC();
             EndAPC();
         }
 
