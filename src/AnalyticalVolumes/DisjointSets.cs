@@ -301,7 +301,7 @@ namespace AnalyticalVolumes
             // output/state
             private Dictionary<Int32, Int32> m_rootObjIdxToSubsetIdxMap = new Dictionary<int, int>();
             private Int32 m_nextSubsetIndex = 0;
-            private ObjectInSubsetInfo m_objInSubsetInfo = new ObjectInSubsetInfo();
+            private ObjectInSubsetInfo m_objInSubsetInfo;
         }
     }
 }
